@@ -44,9 +44,9 @@ namespace JavaLoaderF
         /// <summary>
         /// Ссылка для лоадера
         /// </summary>
-        public static String downloadUrl = "https://api.launcher-updates.example:4321/launcher/";
+        public static String downloadUrl = Environment.GetEnvironmentVariable("LOADER_URL") ?? "https://api.launcher-updates.example:4321/launcher/";
 
-        public static string basePath = Path.GetPathRoot(Environment.SystemDirectory).Replace("\\", "/") + "Games/ValraVan/";
+        public static string basePath = Path.GetPathRoot(Environment.SystemDirectory + "/").Replace("\\", "/") + "Games/ValraVan/";
 
         public static Thread render;
         public static Thread logic;
