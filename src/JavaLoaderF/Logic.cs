@@ -210,6 +210,7 @@ namespace JavaLoaderF
                         form.Invoke(new MethodInvoker(
                             delegate
                             {
+                                Logic.render.Abort();
                                 Application.Exit();
                                 Process.Start(Assembly.GetEntryAssembly().Location);
                                 return;
