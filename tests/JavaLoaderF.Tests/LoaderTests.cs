@@ -29,6 +29,15 @@ namespace JavaLoaderF.Tests
             return new Crc32().ComputeChecksum(Encoding.UTF8.GetBytes(text)).ToString("x2");
         }
 
+        static void WriteFiles(string root, Dictionary<string, string> files)
+        {
+            foreach (var file in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(root + file.Key));
+                File.WriteAllText(root + file.Key, file.Value);
+            }
+        }
+
         /// <summary>
         /// A folder stands for the update server, another for basePath; both hold the given files.
         /// </summary>
@@ -37,14 +46,8 @@ namespace JavaLoaderF.Tests
             string server = NewFolder();
             Logic.downloadUrl = new Uri(server).AbsoluteUri;
             Logic.basePath = NewFolder();
-            foreach (var files in new[] { new { root = server, map = serverFiles }, new { root = Logic.basePath, map = localFiles } })
-            {
-                foreach (var file in files.map)
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(files.root + file.Key));
-                    File.WriteAllText(files.root + file.Key, file.Value);
-                }
-            }
+            WriteFiles(server, serverFiles);
+            WriteFiles(Logic.basePath, localFiles);
             return server;
         }
 
