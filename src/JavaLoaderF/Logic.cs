@@ -225,7 +225,12 @@ namespace JavaLoaderF
                         delegate
                         {
                             form.Counter.Text = already.ToString() + "/" + full.ToString();
-                            form.BackgroundImage = RotateBackground(ValraVan.Properties.Resources.BG, angle);
+                            Image oldBackground = form.BackgroundImage;
+                            using (Bitmap background = ValraVan.Properties.Resources.BG)
+                            {
+                                form.BackgroundImage = RotateBackground(background, angle);
+                            }
+                            oldBackground?.Dispose();
                             form.State0.Text = state.Split('/')[0];
                             form.State1.Text = state.Split('/')[1];
                             return;

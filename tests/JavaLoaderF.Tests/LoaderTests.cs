@@ -102,7 +102,9 @@ namespace JavaLoaderF.Tests
             string oldFile = Assembly.GetEntryAssembly().Location + "old";
             File.WriteAllText(oldFile, "stale loader");
 
+            var backgrounds = new List<Image>();
             Logic.form = new MainForm();
+            Logic.form.BackgroundImageChanged += (sender, e) => backgrounds.Add(Logic.form.BackgroundImage);
             Application.Run(Logic.form);
 
             Logic.WaitBeforeTrue((object _) => File.Exists(argsFile) && File.ReadAllText(argsFile).Length > 0, 100);
@@ -110,6 +112,8 @@ namespace JavaLoaderF.Tests
             Assert.Equal("runtime classes", File.ReadAllText(Logic.basePath + "jre/lib/rt.jar"));
             Assert.Equal("launcher", File.ReadAllText(Logic.basePath + "launcher.jar"));
             Assert.False(File.Exists(oldFile));
+            backgrounds.RemoveAt(backgrounds.Count - 1);
+            Assert.All(backgrounds, old => Assert.Throws<ArgumentException>(() => old.Width));
         }
 
         [Fact]
