@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -142,6 +144,27 @@ namespace JavaLoaderF.Tests
             Assert.Equal("local copy", ReadDownloaded("same", "local copy"));
             Assert.Equal("new", ReadDownloaded("changed", "new"));
             Assert.Equal("added", ReadDownloaded("a/b/missing", "added"));
+        }
+
+        [Fact]
+        public void GetLinksReturnsEveryLinkOfALine()
+        {
+            TcpListener port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            port.Stop();
+            HttpListener server = new HttpListener();
+            server.Prefixes.Add(url);
+            server.Start();
+            server.BeginGetContext(result =>
+            {
+                HttpListenerResponse response = server.EndGetContext(result).Response;
+                byte[] page = Encoding.UTF8.GetBytes("<a href=\"a.jar\">A</a> <a href=\"b.jar\">B</a>\n");
+                response.OutputStream.Write(page, 0, page.Length);
+                response.Close();
+            }, null);
+            Assert.Equal(new HashSet<string> { "a.jar", "b.jar" }, HtmlUtils.GetLinks(url));
+            server.Stop();
         }
 
         [Fact]

@@ -106,7 +106,7 @@ namespace JavaLoaderF
             using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
             {
                 source = sr.ReadToEnd();
-                Regex link1 = new Regex("<a href=\".*\">(?<name>.*)</a>");
+                Regex link1 = new Regex("<a href=\".*?\">(?<name>.*?)</a>");
                 MatchCollection m1 = link1.Matches(source);
                 if (m1.Count > 0)
                 {
