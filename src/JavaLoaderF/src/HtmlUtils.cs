@@ -76,10 +76,9 @@ namespace JavaLoaderF
         public static void DownloadFile(string uri, string desintaion)
         {
             Logic.PrintMessage("Start loading: " + uri);
-            using (ZWebClient client = CreateClient(uri))
-            {
-                client.DownloadFileAsync(desintaion);
-            }
+            ZWebClient client = CreateClient(uri);
+            client.DownloadFileCompleted += (object sender, System.ComponentModel.AsyncCompletedEventArgs e) => client.Dispose();
+            client.DownloadFileAsync(desintaion);
         }
 
         public static ZWebClient CreateClient(string uri)
