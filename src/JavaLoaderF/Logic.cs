@@ -26,9 +26,9 @@ namespace JavaLoaderF
         /// <summary>
         /// Интеравл проверки перезагрузки при небольших скоростях, этой переменной 
         /// Должна быть кратна шагу отрисовки, ибо проверки будут идти
-        /// Только если (seconds % Logic.CHECH_RELOAD_INTERVAL == 0)
+        /// Только если (seconds % Logic.CHECK_RELOAD_INTERVAL == 0)
         /// </summary>
-        public static decimal CHECH_RELOAD_INTERVAL = (decimal)20.0;
+        public static decimal CHECK_RELOAD_INTERVAL = (decimal)20.0;
 
         /// <summary>
         /// Если скорость падает ниже этого значения - перезагружаем лоадер
@@ -202,7 +202,7 @@ namespace JavaLoaderF
                         }
                     }
                 }
-                if (lastSpeed == -1 || seconds % Logic.CHECH_RELOAD_INTERVAL == 0)
+                if (lastSpeed == -1 || seconds % Logic.CHECK_RELOAD_INTERVAL == 0)
                 {
                     if (lastSpeed != -1 && ((lastSpeed - speed) > (lastSpeed / Logic.LAST_SPEED_DIVIDE) || speed <= Logic.MIN_SPEED))
                     {
