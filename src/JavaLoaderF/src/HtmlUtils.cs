@@ -64,21 +64,21 @@ namespace JavaLoaderF
             }
         }
 
-        public static void DownloadFileSync(string uri, string desintaion)
+        public static void DownloadFileSync(string uri, string destination)
         {
             Logic.PrintMessage("Start loading: " + uri);
             using (ZWebClient client = CreateClient(uri))
             {
-                client.DownloadFileSync(desintaion);
+                client.DownloadFileSync(destination);
             }
         }
 
-        public static void DownloadFile(string uri, string desintaion)
+        public static void DownloadFile(string uri, string destination)
         {
             Logic.PrintMessage("Start loading: " + uri);
             ZWebClient client = CreateClient(uri);
             client.DownloadFileCompleted += (object sender, System.ComponentModel.AsyncCompletedEventArgs e) => client.Dispose();
-            client.DownloadFileAsync(desintaion);
+            client.DownloadFileAsync(destination);
         }
 
         public static ZWebClient CreateClient(string uri)
