@@ -105,11 +105,11 @@ namespace JavaLoaderF
             using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
             {
                 source = sr.ReadToEnd();
-                Regex link1 = new Regex("<a href=\".*?\">(?<name>.*?)</a>");
-                MatchCollection m1 = link1.Matches(source);
-                if (m1.Count > 0)
+                Regex link = new Regex("<a href=\".*?\">(?<name>.*?)</a>");
+                MatchCollection matches = link.Matches(source);
+                if (matches.Count > 0)
                 {
-                    foreach (Match m in m1)
+                    foreach (Match m in matches)
                     {
                         if (m.Success)
                         {
