@@ -14,8 +14,8 @@ namespace JavaLoaderF
             uint crc = 0xffffffff;
             for (int i = 0; i < bytes.Length; ++i)
             {
-                byte index = (byte)(((crc) & 0xff) ^ bytes[i]);
-                crc = (uint)((crc >> 8) ^ table[index]);
+                byte index = (byte)((crc & 0xff) ^ bytes[i]);
+                crc = (crc >> 8) ^ table[index];
             }
             return ~crc;
         }
@@ -43,7 +43,7 @@ namespace JavaLoaderF
                 {
                     if ((temp & 1) == 1)
                     {
-                        temp = (uint)((temp >> 1) ^ poly);
+                        temp = (temp >> 1) ^ poly;
                     }
                     else
                     {
