@@ -28,12 +28,12 @@ namespace JavaLoaderF
         /// Должна быть кратна шагу отрисовки, ибо проверки будут идти
         /// Только если (seconds % Logic.CHECK_RELOAD_INTERVAL == 0)
         /// </summary>
-        public static decimal CHECK_RELOAD_INTERVAL = (decimal)20.0;
+        public static decimal CHECK_RELOAD_INTERVAL = 20.0m;
 
         /// <summary>
         /// Если скорость падает ниже этого значения - перезагружаем лоадер
         /// </summary>
-        public static float MIN_SPEED = (float)0.25;
+        public static float MIN_SPEED = 0.25f;
 
         /// <summary>
         /// Делитель от предыдущей скорости, при котором значении перезагрузится 
@@ -52,7 +52,7 @@ namespace JavaLoaderF
         public static Thread logic;
         public static MainForm form;
         private static JsonConfig configJson;
-        private static float lastSpeed = (float)-1.0;
+        private static float lastSpeed = -1.0f;
         public static string version = "16";
         public static decimal seconds = 0;
         private static float angle = 0;
@@ -171,7 +171,7 @@ namespace JavaLoaderF
             while (form.Visible)
             {
                 seconds += (decimal)(20.0/1000.0);
-                if (seconds % (decimal)0.5 == 0)
+                if (seconds % 0.5m == 0)
                 {
                     double newSpeed = 0;
                     lock (HtmlUtils.clients)
